@@ -45,4 +45,16 @@ namespace Obrotro.WebSocketVdaEnrollment
         public IList<string> ListOfDDCs { get; set; }
         public string Error { get; set; }
     }
+
+    [JsonObject(NamingStrategyType = typeof(CamelCaseNamingStrategy))]
+    class ErrorData
+    {
+        public string ErrorType { get; set; }
+        public string ErrorMessage { get; set; }
+
+        public override string ToString()
+        {
+            return string.Format("ErrorType:{0}, ErrorMessage:{1}", ErrorType, ErrorMessage);
+        }
+    }
 }
