@@ -45,6 +45,11 @@ namespace Obrotro.WebSocketVdaEnrollment.Tests
             Assert.Equal("StringToken", Read("-log:x.log", "-WEBSOCKET_TOKEN_STRING:StringToken"));
             Assert.Equal("FileToken", Read("-websocket_token_file:" + tokenFile));
             Assert.Equal("RegistryToken", Read("-websocket_token_internal"));
+            using (var key = Registry.LocalMachine.OpenSubKey(TestSupport.WebSocketKeyPath, true))
+            {
+                key.DeleteValue("EnrollmentToken");
+            }
+
             Console.SetIn(new StringReader(" StdinToken \n"));
             Assert.Equal("StdinToken", Read("-websocket_token_stdin"));
             Console.SetIn(new StringReader("NoSourceToken\n"));
