@@ -18,7 +18,7 @@ dotnet "$here/EnrollmentServer/bin/Debug/net10.0/EnrollmentServer.dll" --urls ht
     --CustomerId="${STUB_CUSTOMER_ID:-examplecustomer}" --SiteAddress=https://examplecustomer.site.example \
     --ListOfDDCs=ddc1.example.local,ddc2.example.local >/dev/null &
 server=$!
-trap 'kill $server' EXIT
+trap 'kill $server; wait $server' EXIT
 for attempt in $(seq 100); do
     (exec 3<>/dev/tcp/127.0.0.1/8443) 2>/dev/null && break
     sleep 0.1
