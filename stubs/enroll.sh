@@ -5,11 +5,12 @@
 # Settings: STUB_CUSTOMER_ID (the server's customer), STUB_SERVICES (default brokeragent), STUB_DOMAIN,
 # STUB_COMPUTER_SID, STUB_AAD_DEVICE_ID.
 here="$(cd "$(dirname "$0")" && pwd)"
-cert="$HOME/.config/enrollmachine/localhost.pem"
-key="$HOME/.config/enrollmachine/localhost.key"
+certs="$HOME/.config/enrollmachine"
+cert="$certs/localhost.pem"
+key="$certs/localhost.key"
 if [ ! -f "$cert" ]; then
     # A subject of its own: cert-sync drops a new certificate whose subject is one it trusts already.
-    mkdir -p "$(dirname "$cert")"
+    mkdir -p "$certs"
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/O=EnrollmentServer $(date +%s)" \
         -addext subjectAltName=DNS:localhost -keyout "$key" -out "$cert" 2>/dev/null || exit 1
 fi

@@ -11,13 +11,13 @@ namespace Obrotro.WebSocketVdaEnrollment.Tests
         private static readonly string[] ParamNames = { "websocket_token_string", "websocket_token_file", "websocket_token_stdin", "websocket_token_internal" };
 
         [Theory]
-        [InlineData(null, TokenValidationCode.EmptyToken)]
+        [InlineData("", TokenValidationCode.EmptyToken)]
         [InlineData("abc", TokenValidationCode.MalformedToken)]
         [InlineData("{\"customer_id\":\"c1\",\"exp\":1000000000}", TokenValidationCode.TokenExpired)]
         [InlineData("{\"customer_id\":\"c1\",\"exp\":4102444800}", TokenValidationCode.Valid)]
         public void ValidateTokenGivesEachCode(string payloadJson, TokenValidationCode expected)
         {
-            var token = payloadJson == null ? string.Empty : payloadJson.StartsWith("{") ? TestSupport.Token(payloadJson) : payloadJson;
+            var token = payloadJson.StartsWith("{") ? TestSupport.Token(payloadJson) : payloadJson;
 
             Assert.Equal(expected, TokenLocalValidator.ValidateToken(token));
         }

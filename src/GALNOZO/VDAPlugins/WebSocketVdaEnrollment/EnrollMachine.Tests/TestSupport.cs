@@ -34,7 +34,8 @@ namespace Obrotro.WebSocketVdaEnrollment.Tests
             };
             foreach (var setting in environment)
             {
-                startInfo.EnvironmentVariables[setting.Split('=')[0]] = setting.Substring(setting.IndexOf('=') + 1);
+                var separator = setting.IndexOf('=');
+                startInfo.EnvironmentVariables[setting.Substring(0, separator)] = setting.Substring(separator + 1);
             }
 
             using (var process = Process.Start(startInfo))
