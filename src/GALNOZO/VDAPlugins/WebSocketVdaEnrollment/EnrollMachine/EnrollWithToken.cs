@@ -7,12 +7,6 @@ using System.Net.Http;
 using System.Security.Authentication;
 using System.Text;
 using System.Threading.Tasks;
-#pragma warning disable CS0169
-#pragma warning disable CS0414 
-#pragma warning disable CS0649
-#pragma warning disable CS8603
-#pragma warning disable CS8618 
-#pragma warning disable SYSLIB0011
 
 namespace Obrotro.WebSocketVdaEnrollment
 {
