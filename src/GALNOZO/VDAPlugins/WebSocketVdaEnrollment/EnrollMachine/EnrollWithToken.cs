@@ -399,13 +399,13 @@ namespace Obrotro.WebSocketVdaEnrollment
             Logger.Info($"ConfigureLogPath to: {logPath}.");
 
             NLog.Config.LoggingConfiguration logConfig = new NLog.Config.LoggingConfiguration();
-            NLog.Targets.Target loggFileTarget = new NLog.Targets.FileTarget("logfile")
+            NLog.Targets.Target logFileTarget = new NLog.Targets.FileTarget("logfile")
             {
                 FileName = logPath,
             };
-            NLog.Targets.Target loggConsoleTarget = new NLog.Targets.ConsoleTarget("logconsole");
-            logConfig.AddRule(NLog.LogLevel.Debug, NLog.LogLevel.Fatal, loggFileTarget);
-            logConfig.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, loggConsoleTarget);
+            NLog.Targets.Target logConsoleTarget = new NLog.Targets.ConsoleTarget("logconsole");
+            logConfig.AddRule(NLog.LogLevel.Debug, NLog.LogLevel.Fatal, logFileTarget);
+            logConfig.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, logConsoleTarget);
 
             NLog.LogManager.Configuration = logConfig;
         }
