@@ -1,5 +1,5 @@
 #!/bin/bash
-# The start on this machine: runs EnrollMachine.exe under Mono against the stand-in of the Obrotro cloud
+# Runs EnrollMachine.exe under Mono against the stand-in of the Obrotro cloud
 # enrollment API (EnrollmentServer, on https://localhost:8443 with a self-signed certificate trusted for Mono).
 # Usage: stubs/enroll.sh <EnrollMachine.exe arguments>; the exit code is the program's. Build the solution first.
 # Settings: STUB_CUSTOMER_ID (the server's customer), STUB_SERVICES (default brokeragent), STUB_DOMAIN,

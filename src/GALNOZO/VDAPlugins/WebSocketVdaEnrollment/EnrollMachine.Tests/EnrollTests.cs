@@ -10,7 +10,7 @@ using Xunit;
 namespace Obrotro.WebSocketVdaEnrollment.Tests
 {
     /// <summary>
-    /// The enroll job as its users run it here: the start script with the enrollment server stand-in.
+    /// Enrolling as its users do here: stubs/enroll.sh with the enrollment server stand-in.
     /// </summary>
     public class EnrollTests
     {
