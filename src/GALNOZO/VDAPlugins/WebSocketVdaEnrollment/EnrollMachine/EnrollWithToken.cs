@@ -84,7 +84,7 @@ namespace Obrotro.WebSocketVdaEnrollment
 
             // Validate token locally
             var validationResult = TokenLocalValidator.ValidateToken(_enrollParams.EnrollmentToken);
-            if (validationResult != default(TokenValidationCode))
+            if (validationResult != TokenValidationCode.Valid)
             {
                 Logger.Error($"Error validating token: {validationResult}.");
                 Exit(EnrollResult.TokenInvalid, validationResult.ToString());
