@@ -139,7 +139,7 @@ namespace Obrotro.WebSocketVdaEnrollment
             }
             catch (Exception ex)
             {
-                (EnrollResult, string) exceptionInfo = ex switch
+                (EnrollResult Result, string Message) exceptionInfo = ex switch
                 {
                     ArgumentException _ => (EnrollResult.InvalidArgument, $"Error validating arguments during enrollment. {ex}"),
                     TaskCanceledException _ => (EnrollResult.TimedOut, "Application timed out waiting for a response: " + ex.Message),
@@ -155,8 +155,8 @@ namespace Obrotro.WebSocketVdaEnrollment
                     VirtualDesktopAgentRegistryKeyFailedToOpenException _ => (EnrollResult.VirtualDesktopAgentRegistryKeyFailedToOpen, ex.Message),
                     _ => (EnrollResult.InternalError, $"Exception: {ex}"),
                 };
-                Logger.Error(exceptionInfo.Item2);
-                Exit(exceptionInfo.Item1, ex.Message);
+                Logger.Error(exceptionInfo.Message);
+                Exit(exceptionInfo.Result, ex.Message);
             }
 
             Exit(EnrollResult.Success, "Success");
